@@ -86,6 +86,7 @@ namespace WeedingPhotoUploader.web.Controllers
             var driveService = new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = Environment.GetEnvironmentVariable("DRIVE_BASE_URI"),
                 ApplicationName = "WeddingGallery"
             });
 

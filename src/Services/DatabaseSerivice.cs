@@ -11,6 +11,7 @@ namespace WeedingPhotoUploader.web.Services
         public DatabaseSerivice()
         {
             conString = "Server=tcp:sqlserver.example,1433;Initial Catalog=<database>;Persist Security Info=False;User ID=<user>;Password=<password>;MultipleActiveResultSets=False;Encrypt=True;TrustServerCertificate=False;Connection Timeout=30;";
+            conString = Environment.GetEnvironmentVariable("DB_CONNECTION_STRING") ?? conString;
         }
 
         [Obsolete]

@@ -22,6 +22,7 @@ namespace WeedingPhotoUploader.web.Services
             _driveService = new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = Environment.GetEnvironmentVariable("DRIVE_BASE_URI"),
                 ApplicationName = "WeddingGallery"
             });
         }

@@ -9,7 +9,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.StaticFiles;
 
-var data = Path.GetFullPath(args[0]);
+var data = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[0]));
 var key = RSA.Create(2048);
 var tokens = new ConcurrentDictionary<string, bool>();
 var uploads = new ConcurrentDictionary<string, string>();

@@ -25,7 +25,8 @@ string? PathOf(string id)
     }
     catch (FormatException) { return null; }
 }
-string Mime(string path) => new FileExtensionContentTypeProvider().TryGetContentType(path, out var type) ? type : "application/octet-stream";
+var types = new FileExtensionContentTypeProvider();
+string Mime(string path) => types.TryGetContentType(path, out var type) ? type : "application/octet-stream";
 
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls("http://127.0.0.1:5081");

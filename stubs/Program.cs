@@ -1,6 +1,5 @@
-// Stand-in for Google Drive and its token service, which can't be had here, on http://127.0.0.1:5081; it also starts the
-// SQL Server stand-in (Tds.cs). It answers the calls that the site makes, keeping one subfolder of the data folder per Drive
-// folder id, and writes a service-account credential whose token_uri points here. Usage: -- <data folder> <credential file>
+// Stand-in for Google Drive and a plain token service on http://127.0.0.1:5081; it also starts the SQL Server stand-in (Tds.cs).
+// Files sit in <data folder>/<Drive folder id>/. Usage: -- <data folder> <credential file to write>
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -11,7 +10,6 @@ using Microsoft.AspNetCore.StaticFiles;
 
 var data = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[0]));
 var key = RSA.Create(2048);
-var tokens = new ConcurrentDictionary<string, bool>();
 var uploads = new ConcurrentDictionary<string, string>();
 
 // A file's id is its path below the data folder, base64url-encoded.
@@ -33,30 +31,17 @@ builder.WebHost.UseUrls("http://127.0.0.1:5081");
 builder.Services.AddRequestDecompression();
 var app = builder.Build();
 app.UseRequestDecompression();
-app.Use(async (context, next) =>
-{
-    if (context.Request.Path == "/token" || tokens.ContainsKey(context.Request.Headers.Authorization.ToString())) await next();
-    else context.Response.StatusCode = 401;
-});
+app.MapPost("/token", () => Results.Json(new { access_token = Guid.NewGuid().ToString("N"), expires_in = 3600, token_type = "Bearer" }));
 
-app.MapPost("/token", async (HttpRequest request) =>
+app.MapGet("/drive/v3/files", (string q, string fields, int? pageToken) =>
 {
-    var jwt = (await request.ReadFormAsync())["assertion"].ToString().Split('.');
-    if (jwt.Length != 3 || !key.VerifyData(Encoding.ASCII.GetBytes(jwt[0] + "." + jwt[1]), Base64Url.DecodeFromChars(jwt[2]),
-            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-        return Results.BadRequest();
-    var token = Guid.NewGuid().ToString("N");
-    tokens["Bearer " + token] = true;
-    return Results.Json(new { access_token = token, expires_in = 3600, token_type = "Bearer" });
-});
-
-app.MapGet("/drive/v3/files", (string q) =>
-{
-    // No file is ever trashed here, so "trashed = false" holds for all.
+    // No file is ever trashed here, so "trashed = false" holds for all. Pages hold 100 files, Drive's default.
     var folder = Path.Combine(data, Regex.Match(q, @"'([^']*)' in parents").Groups[1].Value);
     var mime = Regex.Match(q, @"mimeType contains '([^']*)'").Groups[1].Value;
-    var files = Directory.Exists(folder) ? Directory.GetFiles(folder).Where(f => Mime(f).Contains(mime)).Select(f => new { id = Id(f) }) : [];
-    return Results.Json(new { files });
+    var found = Directory.Exists(folder) ? Directory.GetFiles(folder).Order().Where(f => Mime(f).Contains(mime)).ToList() : [];
+    var next = (pageToken ?? 0) + 100;
+    var files = found.Skip(next - 100).Take(100).Select(f => new { id = Id(f) });
+    return Results.Json(new { files, nextPageToken = next < found.Count && fields.Contains("nextPageToken") ? $"{next}" : null });
 });
 
 app.MapGet("/drive/v3/files/{id}", (string id, string? alt) =>

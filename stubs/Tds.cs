@@ -1,6 +1,5 @@
-// Stand-in for SQL Server, which can't be had here: it speaks TDS 7.4 without encryption to System.Data.SqlClient
-// (so the connection string says Encrypt=False), keeps its tables in memory, and runs the two statement shapes
-// that the site sends: INSERT INTO t (columns) VALUES (@parameters) and SELECT columns FROM t.
+// Stand-in for SQL Server: TDS 7.4 without encryption (Encrypt=False), tables in memory, and the two statement
+// shapes that the site sends: INSERT INTO t (columns) VALUES (@parameters) and SELECT columns FROM t.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -75,6 +75,10 @@ public class SiteTests(Site site) : IClassFixture<Site>
         Assert.Contains("/gallery/", await client.GetStringAsync("/Gallery/Images"));
         var url = await client.GetStringAsync("/gallery/random");
         Assert.Equal(Jpeg, await client.GetByteArrayAsync(url));
+
+        for (var i = 0; i < 200; i++) site.Put(Site.Uploads, $"{i}.jpg", Jpeg);
+        var urls = await Task.WhenAll(Enumerable.Range(0, 300).Select(_ => client.GetStringAsync("/gallery/random")));
+        Assert.True(urls.Distinct().Count() > 100); // more than Drive's first page
     }
 
     [Fact]
@@ -85,8 +89,9 @@ public class SiteTests(Site site) : IClassFixture<Site>
         site.Put(Site.Gallery, "a.jpg", Jpeg);
         site.Put(Site.Gallery, "b.png", [0x89, 0x50, 0x4E, 0x47]);
         site.Put(Site.Gallery, "notes.txt", [0x41]);
+        for (var i = 0; i < 100; i++) site.Put(Site.Gallery, $"{i}.jpg", Jpeg);
         var page = await client.GetStringAsync("/Gallery");
-        Assert.Equal(2, page.Split("<img src=\"").Length - 1);
+        Assert.Equal(102, page.Split("<img src=\"").Length - 1);
         Assert.Contains("/gallery/image/", page);
     }
 

@@ -18,6 +18,12 @@ namespace WeedingPhotoUploader.web.Controllers
             _googleDriveService = new GoogleDriveService();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            _googleDriveService.GetDriveService().Dispose();
+            base.Dispose(disposing);
+        }
+
         public async Task<IActionResult> Index()
         {
             string folderId = "1OiozwTniA_e3oFGWFd5g4x_VgiAv4Wvs";
@@ -96,7 +102,7 @@ namespace WeedingPhotoUploader.web.Controllers
             var stream = new MemoryStream();
             await request.DownloadAsync(stream);
             stream.Position = 0;
-            return File(stream, "image/jpeg");
+            return File(stream, meta.MimeType);
         }
 
     }

@@ -83,7 +83,7 @@ namespace WeedingPhotoUploader.web.Controllers
                     .CreateScoped(DriveService.Scope.DriveFile);
             }
 
-            var driveService = new DriveService(new BaseClientService.Initializer()
+            using var driveService = new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
                 BaseUri = Environment.GetEnvironmentVariable("DRIVE_BASE_URI"),

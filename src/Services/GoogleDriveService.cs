@@ -31,11 +31,17 @@ namespace WeedingPhotoUploader.web.Services
         {
             var listRequest = _driveService.Files.List();
             listRequest.Q = $"'{folderId}' in parents and mimeType contains 'image/' and trashed = false";
-            listRequest.Fields = "files(id)";
+            listRequest.Fields = "nextPageToken, files(id)";
             listRequest.SupportsAllDrives = true;
             listRequest.IncludeItemsFromAllDrives = true;
 
             var fileList = await listRequest.ExecuteAsync();
+            while ((listRequest.PageToken = fileList.NextPageToken) != null)
+            {
+                var earlier = fileList.Files;
+                fileList = await listRequest.ExecuteAsync();
+                fileList.Files = [.. earlier, .. fileList.Files];
+            }
             var files = fileList.Files;
             if (files == null || files.Count == 0)
                 return null;
@@ -53,11 +59,17 @@ namespace WeedingPhotoUploader.web.Services
         {
             var listRequest = _driveService.Files.List();
             listRequest.Q = $"'{folderId}' in parents and mimeType contains 'image/' and trashed = false";
-            listRequest.Fields = "files(id)";
+            listRequest.Fields = "nextPageToken, files(id)";
             listRequest.SupportsAllDrives = true;
             listRequest.IncludeItemsFromAllDrives = true;
 
             var fileList = await listRequest.ExecuteAsync();
+            while ((listRequest.PageToken = fileList.NextPageToken) != null)
+            {
+                var earlier = fileList.Files;
+                fileList = await listRequest.ExecuteAsync();
+                fileList.Files = [.. earlier, .. fileList.Files];
+            }
             return fileList.Files?.Select(f => f.Id).ToList() ?? new List<string>();
         }
     }

@@ -16,12 +16,12 @@ namespace WeedingPhotoUploader.web.Controllers
     {
         private readonly ILogger<HomeController> _logger;
 
-        private readonly DatabaseSerivice _databaseSerivice;
+        private readonly DatabaseService _databaseService;
 
         public HomeController(ILogger<HomeController> logger)
         {
             _logger = logger;
-            _databaseSerivice = new DatabaseSerivice();
+            _databaseService = new DatabaseService();
         }
 
         public IActionResult Index()
@@ -37,7 +37,7 @@ namespace WeedingPhotoUploader.web.Controllers
         [Obsolete]
         public IActionResult Wishes()
         {
-            var wishes = _databaseSerivice.GetWishes();
+            var wishes = _databaseService.GetWishes();
             return View(wishes);
         }
 
@@ -52,7 +52,7 @@ namespace WeedingPhotoUploader.web.Controllers
         {
             if (ModelState.IsValid)
             {
-                _databaseSerivice.SaveWish(new WishViewModel
+                _databaseService.SaveWish(new WishViewModel
                 {
                     Name = model.Name,
                     Message = model.Message

@@ -4,11 +4,11 @@ using WeedingPhotoUploader.web.Models;
 
 namespace WeedingPhotoUploader.web.Services
 {
-    public class DatabaseSerivice
+    public class DatabaseService
     {
         private string conString;
 
-        public DatabaseSerivice()
+        public DatabaseService()
         {
             conString = "Server=tcp:sqlserver.example,1433;Initial Catalog=<database>;Persist Security Info=False;User ID=<user>;Password=<password>;MultipleActiveResultSets=False;Encrypt=True;TrustServerCertificate=False;Connection Timeout=30;";
             conString = Environment.GetEnvironmentVariable("DB_CONNECTION_STRING") ?? conString;

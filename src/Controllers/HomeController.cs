@@ -52,11 +52,7 @@ namespace WeedingPhotoUploader.web.Controllers
         {
             if (ModelState.IsValid)
             {
-                _databaseService.SaveWish(new WishViewModel
-                {
-                    Name = model.Name,
-                    Message = model.Message
-                });
+                _databaseService.SaveWish(model);
                 return Ok(new { success = true });
             }
             return BadRequest(new { success = false, message = "Invalid data" });

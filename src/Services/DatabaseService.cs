@@ -24,8 +24,8 @@ namespace WeedingPhotoUploader.web.Services
                     cmd.Connection = con;
                     cmd.CommandType = System.Data.CommandType.Text;
                     cmd.CommandText = "INSERT INTO ZalletroWeedingWishes (Name, Message) VALUES (@Name, @Message)";
-                    cmd.Parameters.AddWithValue("@Name", (object?)model.Name ?? string.Empty);
-                    cmd.Parameters.AddWithValue("@Message", (object?)model.Message ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@Name", model.Name ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@Message", model.Message ?? string.Empty);
                     con.Open();
                     cmd.ExecuteNonQuery();
                     con.Close();
@@ -38,7 +38,7 @@ namespace WeedingPhotoUploader.web.Services
         public IEnumerable<WishViewModel> GetWishes()
         {
             var wishesList = new List<WishViewModel>();
-            var query = $"SELECT Name, Message FROM ZalletroWeedingWishes";
+            var query = "SELECT Name, Message FROM ZalletroWeedingWishes";
 
             using (var con = new SqlConnection(conString))
             using (var cmd = new SqlCommand(query, con))

@@ -61,7 +61,7 @@ namespace WeedingPhotoUploader.web.Controllers
             if (fileId == null)
                 return NotFound("No image found.");
 
-            // Build URL to your StreamImage action
+            // Build the URL of the StreamImage action
             var imageUrl = Url.Action("StreamImage", "Gallery", new { fileId = fileId }, Request.Scheme);
 
             // Return the URL as JSON
